@@ -1,0 +1,18 @@
+using System.Drawing.Imaging;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace YanlisDefteri
+{
+    public class PageRule
+    {
+        public string Subject;
+        public int Page;
+        public int Mode;
+        /// <summary>
+        /// Starts at 50 for each new rule unless it is set.
+        /// </summary>
+        public int Split=50;
+    }
+}
