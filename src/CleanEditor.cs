@@ -52,7 +52,7 @@ namespace YanlisDefteri
         System.Threading.CancellationTokenSource running;
 
         public CleanEditor(Question original, Bitmap picture, List<string> groups,
-            Analysis initial, OnlineConfig connection = null)
+            Analysis initial = null, OnlineConfig connection = null)
         {
             online = connection;
             this.groups = groups;

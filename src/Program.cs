@@ -58,7 +58,11 @@ public static class SelfTest{
     }
    }
     Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
+    // CropDialog offers PhotoEnhanceDialog modally when shown; the timer answers it as a user
+    // would, with "Orijinalle devam et", so the run goes on unattended.
+    using(var answer=new System.Windows.Forms.Timer{Interval=200})
     using(var crop2=new CropDialog(Path.Combine(folder,"ornek-soru.png"),subjects.ToList(),"Diğer")){
+    answer.Tick+=(s,e)=>{foreach(var enhance in Application.OpenForms.OfType<PhotoEnhanceDialog>().ToList())Descendants(enhance).OfType<Button>().First(b=>b.Text=="Orijinalle devam et").PerformClick();};answer.Start();
     crop2.Show();Application.DoEvents();var sw=Stopwatch.StartNew();
     var ok=Descendants(crop2).OfType<Button>().First(b=>b.Text=="Metni ve şekilleri düzenle");
     // Recognition enables the button asynchronously; this waits up to 50 seconds, pumping messages
