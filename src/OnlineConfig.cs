@@ -15,6 +15,10 @@ namespace YanlisDefteri
         [XmlIgnore] public string Root;
         public string Model = "gpt-4.1-mini";
         public bool Enabled;
+        /// <summary>
+        /// Address of the Responses API that OnlineRecognizer posts to.
+        /// </summary>
+        public string Endpoint = "https://api.openai.com/v1/responses";
         public string EncryptedKey = "";
         [XmlIgnore] public bool HasKey { get { return !string.IsNullOrEmpty(EncryptedKey); } }
         /// <summary>
@@ -28,7 +32,7 @@ namespace YanlisDefteri
         {
             return HasKey ? Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(EncryptedKey), null, DataProtectionScope.CurrentUser)) : "";
         }
-        public OnlineConfig Copy() { return new OnlineConfig { Root = Root, Model = Model, Enabled = Enabled, EncryptedKey = EncryptedKey }; }
+        public OnlineConfig Copy() { return new OnlineConfig { Root = Root, Model = Model, Enabled = Enabled, EncryptedKey = EncryptedKey, Endpoint = Endpoint }; }
         public void Save()
         {
             Directory.CreateDirectory(Root);

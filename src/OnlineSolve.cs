@@ -168,7 +168,7 @@ namespace YanlisDefteri
             // PNG encoding and base64 run off the caller's thread; the token only stops the task
             // if it was cancelled before the task started.
             string body=await Task.Run(()=>RequestBody(image,config.Model,groups),cancellation).ConfigureAwait(false);
-            using(var request=new HttpRequestMessage(HttpMethod.Post,"https://api.openai.com/v1/responses"))
+            using(var request=new HttpRequestMessage(HttpMethod.Post,config.Endpoint))
             {
                 // Drops the local copy of the key; the header still holds it until the request is
                 // disposed.

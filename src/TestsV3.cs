@@ -76,6 +76,11 @@ static async Task ApiChecks(string path,List<string> log){
    Check(handler.Calls==1,"Beklenmeyen otomatik tekrar");
   }
 
+  // A config pointed at another address sends the request there instead of the default one.
+  FakeHandler pointed=new FakeHandler();pointed.Callback=(request,token)=>{Check(request.RequestUri.AbsoluteUri=="http://127.0.0.1:8089/v1/responses","Ayarlı API uç noktası");return Task.FromResult(Response(200,Envelope()));};
+  OnlineConfig local=loaded.Copy();local.Endpoint="http://127.0.0.1:8089/v1/responses";
+  using(OnlineRecognizer recognizer=new OnlineRecognizer(pointed)){await recognizer.ReadAsync(bitmap,local,groups,CancellationToken.None);Check(pointed.Calls==1,"Ayarlı API uç noktası çağrılmadı");}
+
   FakeHandler failure=new FakeHandler();failure.Callback=(request,token)=>Task.FromResult(Response(401,"secret-server-error-test-only-not-a-real-credential"));
   using(OnlineRecognizer recognizer=new OnlineRecognizer(failure)){
    bool reported=false;
