@@ -130,7 +130,9 @@ namespace YanlisDefteri
                         e.Graphics.PageUnit = GraphicsUnit.Millimeter; e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
                         // The drawing area is the printable area narrowed by the user's margin,
                         // for example 3,6 204×285 with 10 mm gives 10,10 190×277.
-                        var printable = e.PageSettings.PrintableArea; var area = PrintPlan.Area(new RectangleF(printable.X * .254f, printable.Y * .254f, printable.Width * .254f, printable.Height * .254f), (float)margin.Value);
+                        // Mono's System.Drawing reports an empty PrintableArea; the whole page
+                        // bounds stand in for it there.
+                        var printable = e.PageSettings.PrintableArea; if (printable.IsEmpty) printable = e.PageBounds; var area = PrintPlan.Area(new RectangleF(printable.X * .254f, printable.Y * .254f, printable.Width * .254f, printable.Height * .254f), (float)margin.Value);
                         int page = selected[index]; PrintPlan.Draw(e.Graphics, pages[page], page, pages.Count, images, area, (float)percent.Value);
                         // Each PrintPage call prints the next selected page and asks for another
                         // only while entries remain, which yields exactly selected.Count pages.
