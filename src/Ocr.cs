@@ -166,16 +166,17 @@ namespace YanlisDefteri
         public static void Stroke(Bitmap image, PointF a, PointF b, float diameter, bool colorsOnly)
         {
             float radius = diameter / 2f;
-            // The box around both ends, grown by radius and clamped to the image, limits LockBits
+            // The box around both ends, grown by radius and clamped to the image, limits the loops
             // to the pixels the stroke can reach. A stroke fully off-image leaves an empty box and
-            // returns early.
+            // returns early. The whole bitmap is locked, because libgdiplus writes a locked part
+            // back a second time at the image's top-left corner.
             int left = Math.Max(0, (int)Math.Floor(Math.Min(a.X, b.X) - radius));
             int top = Math.Max(0, (int)Math.Floor(Math.Min(a.Y, b.Y) - radius));
             int right = Math.Min(image.Width, (int)Math.Ceiling(Math.Max(a.X, b.X) + radius));
             int bottom = Math.Min(image.Height, (int)Math.Ceiling(Math.Max(a.Y, b.Y) + radius));
             if (right <= left || bottom <= top) return;
             Rectangle area = new Rectangle(left, top, right - left, bottom - top);
-            BitmapData data = image.LockBits(area, ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            BitmapData data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             try
             {
                 byte[] buffer = new byte[area.Width * 4];
@@ -185,8 +186,9 @@ namespace YanlisDefteri
                 for (int y = top; y < bottom; y++)
                 {
                     // Rows are addressed by Stride rather than width*4 because Stride may include
-                    // padding. Only area.Width*4 bytes of each row are read and written back.
-                    IntPtr row = IntPtr.Add(data.Scan0, (y - top) * data.Stride);
+                    // padding. Only area.Width*4 bytes of each row, from column left, are read and
+                    // written back.
+                    IntPtr row = IntPtr.Add(data.Scan0, y * data.Stride + left * 4);
                     Marshal.Copy(row, buffer, 0, buffer.Length);
                     for (int x = left; x < right; x++)
                     {

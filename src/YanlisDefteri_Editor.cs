@@ -324,22 +324,25 @@ namespace YanlisDefteri
                     foreach (Rectangle r in regions)
                     {
                         // Regions are clipped to the image. A region outside it, or empty after
-                        // clipping, is skipped, because LockBits would reject it.
-                        Rectangle rr = Rectangle.Intersect(r, new Rectangle(0, 0, cleanBmp.Width, cleanBmp.Height));
+                        // clipping, is skipped. Both bitmaps are locked whole, because libgdiplus
+                        // writes a locked part back a second time at the image's top-left corner.
+                        Rectangle whole = new Rectangle(0, 0, cleanBmp.Width, cleanBmp.Height);
+                        Rectangle rr = Rectangle.Intersect(r, whole);
                         if (rr.Width < 1 || rr.Height < 1) continue;
-                        BitmapData srcData = cleanBmp.LockBits(rr, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                        BitmapData srcData = cleanBmp.LockBits(whole, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                         try
                         {
-                            BitmapData dstData = fixedBmp.LockBits(rr, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                            BitmapData dstData = fixedBmp.LockBits(whole, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                             try
                             {
-                                // One buffer holds a row of 4 bytes per pixel. Rows are copied one
-                                // at a time because the two bitmaps' strides can differ.
+                                // One buffer holds the region's part of a row, 4 bytes per pixel
+                                // from column rr.X. Rows are copied one at a time because the two
+                                // bitmaps' strides can differ.
                                 byte[] pix = new byte[rr.Width * 4];
-                                for (int y = 0; y < rr.Height; y++)
+                                for (int y = rr.Top; y < rr.Bottom; y++)
                                 {
-                                    Marshal.Copy(srcData.Scan0 + y * srcData.Stride, pix, 0, pix.Length);
-                                    Marshal.Copy(pix, 0, dstData.Scan0 + y * dstData.Stride, pix.Length);
+                                    Marshal.Copy(srcData.Scan0 + y * srcData.Stride + rr.X * 4, pix, 0, pix.Length);
+                                    Marshal.Copy(pix, 0, dstData.Scan0 + y * dstData.Stride + rr.X * 4, pix.Length);
                                 }
                             }
                             finally { fixedBmp.UnlockBits(dstData); }
