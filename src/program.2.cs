@@ -126,8 +126,11 @@ namespace YanlisDefteri
                         // PrintableArea and the hard margins are in hundredths of an inch, so .254
                         // converts them to millimetres. The shift moves the origin from the
                         // printable corner to the physical paper corner, so areas are measured
-                        // from the sheet edge.
-                        e.Graphics.PageUnit = GraphicsUnit.Millimeter; e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
+                        // from the sheet edge. One world unit is a millimetre: points scaled by
+                        // 72/25.4, because libgdiplus places DrawString and pixel-rectangle
+                        // DrawImage in points under PageUnit Millimeter; Windows draws both alike.
+                        // Mono hands every page the same Graphics, so its transform is reset first.
+                        e.Graphics.ResetTransform(); e.Graphics.PageUnit = GraphicsUnit.Point; e.Graphics.ScaleTransform(72f / 25.4f, 72f / 25.4f); e.Graphics.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
                         // The drawing area is the printable area narrowed by the user's margin,
                         // for example 3,6 204×285 with 10 mm gives 10,10 190×277.
                         // Mono's System.Drawing reports an empty PrintableArea; the whole page
