@@ -170,7 +170,7 @@ namespace YanlisDefteri {
         /// The question is reinserted at its old index if saving fails, keeping list order the same
         /// as on disk.
         /// </summary>
-        void DeleteQuestion(){Question q=questionList.SelectedItem as Question;if(q==null)return;if(MessageBox.Show(this,"Seçilen soru defterden silinsin mi?","Soruyu sil",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;int index=store.Book.Questions.IndexOf(q);store.Book.Questions.Remove(q);try{store.Save();}catch{store.Book.Questions.Insert(index,q);throw;}if(images.ContainsKey(q.Id)){images[q.Id].Dispose();images.Remove(q.Id);}RefreshQuestions();}
+        void DeleteQuestion(){Question q=questionList.SelectedItem as Question;if(q==null)return;if(MessageBox.Show(this,"Seçilen soru defterden silinsin mi?","Soruyu sil",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;int index=store.Book.Questions.IndexOf(q);store.Book.Questions.Remove(q);try{store.Save();}catch{store.Book.Questions.Insert(index,q);throw;}if(images.ContainsKey(q.Id)){images[q.Id].Dispose();images.Remove(q.Id);}RefreshSubjects(Current);}
         /// <summary>
         /// Printing is refused if any laid-out question's image file is missing, so the print view
         /// never gets gaps.

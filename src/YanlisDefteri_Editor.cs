@@ -125,7 +125,7 @@ namespace YanlisDefteri
             mode.SelectedIndex = Math.Max(0, Math.Min(3, rule.Mode)); split.Value = Math.Max(25, Math.Min(75, rule.Split));
             pageLabel.Text = subject + " · " + page + " / " + pages.Count;
         }
-        void Navigate(int delta) { preview.PageIndex = Math.Max(0, Math.Min(pages.Count - 1, preview.PageIndex + delta)); LoadRule(); preview.Invalidate(); }
+        void Navigate(int delta) { preview.PageIndex = Math.Max(0, Math.Min(pages.Count - 1, preview.PageIndex + delta)); LoadRule(); RefreshZone(zone.SelectedIndex - 1); preview.Invalidate(); }
         /// <summary>
         /// Any existing rule for this subject and page is removed first, so at most one rule exists
         /// per page.
