@@ -325,7 +325,8 @@ namespace YanlisDefteri
                     {
                         // Regions are clipped to the image. A region outside it, or empty after
                         // clipping, is skipped. Both bitmaps are locked whole, because libgdiplus
-                        // writes a locked part back a second time at the image's top-left corner.
+                        // writes a locked part back a second time at the image's top-left corner;
+                        // the result is locked ReadWrite, so the rest of it is written back as it was.
                         Rectangle whole = new Rectangle(0, 0, cleanBmp.Width, cleanBmp.Height);
                         Rectangle rr = Rectangle.Intersect(r, whole);
                         if (rr.Width < 1 || rr.Height < 1) continue;
