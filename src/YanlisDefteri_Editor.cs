@@ -164,12 +164,12 @@ namespace YanlisDefteri
             q.TargetZone = zone.SelectedIndex - 1;
             RefreshAll(q.Id);
             // Placement can relocate a pinned question to a later page, so the view jumps to
-            // wherever it actually landed.
+            // wherever it actually landed, and the zone list follows that page.
             int idx = pages.FindIndex(delegate(Sheet s) { return s.Items.Any(i => i.Q.Id == q.Id); });
             if (idx >= 0)
             {
                 preview.PageIndex = idx;
-                LoadRule(); preview.Invalidate();
+                LoadRule(); RefreshZone(q.TargetZone); preview.Invalidate();
             }
         }
         void Unpin()
