@@ -554,7 +554,7 @@ namespace YanlisDefteri
             // Edits are painted over the caller's bitmap at 1:1 scale, so the figure coordinates
             // stay valid for that image.
             if (ImageChanged) using (var graphics = Graphics.FromImage(originalPicture))
-                graphics.DrawImageUnscaled(source, 0, 0);
+                graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
             Result = draft;
             DialogResult = DialogResult.OK;
             Close();

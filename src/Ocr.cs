@@ -218,9 +218,10 @@ namespace YanlisDefteri
             using (Graphics graphics = Graphics.FromImage(copy))
             {
                 // The white background replaces transparent source pixels with white, so the copy
-                // is always opaque 32bpp ARGB.
+                // is always opaque 32bpp ARGB. The source is drawn at its pixel size, not at its
+                // physical size, so a 72 or 300 DPI photo is copied pixel for pixel.
                 graphics.Clear(Color.White);
-                graphics.DrawImageUnscaled(source, 0, 0);
+                graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
             }
             return copy;
         }
