@@ -26,6 +26,7 @@ namespace YanlisDefteri
         CropView view;
         ComboBox subjects;
         Label status;
+        ToolTip tip = new ToolTip();
         Button add;
         List<string> groups;
         Bitmap working;
@@ -132,7 +133,6 @@ namespace YanlisDefteri
             if (result.Error.Length > 0)
             {
                 status.Text = "Otomatik inceleme kullanılamadı. Alanı ve dersi elle seçebilirsiniz.";
-                ToolTip tip = new ToolTip();
                 tip.SetToolTip(status, result.Error);
             }
             else
@@ -199,7 +199,7 @@ namespace YanlisDefteri
         /// The working bitmap belongs to this dialog. Result is a separate clone and stays valid
         /// after the dialog is disposed.
         /// </summary>
-        protected override void Dispose(bool disposing) { if (disposing && working != null) { working.Dispose(); working = null; } base.Dispose(disposing); }
+        protected override void Dispose(bool disposing) { if (disposing) tip.Dispose(); if (disposing && working != null) { working.Dispose(); working = null; } base.Dispose(disposing); }
     }
     public class PaperView : ZoomSurface
     {
