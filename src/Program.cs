@@ -68,7 +68,10 @@ public static class SelfTest{
     // Recognition enables the button asynchronously; this waits up to 50 seconds, pumping messages
     // so it can finish.
     while(!ok.Enabled&&sw.ElapsedMilliseconds<50000){Application.DoEvents();Thread.Sleep(30);}
-    Check(ok.Enabled,"Kırpma penceresi hazır değil");Application.DoEvents();
+    Check(ok.Enabled,"Kırpma penceresi hazır değil");
+    // Four turns of "90° döndür" bring the photo back upright; each turn reads it again.
+    var turn=Descendants(crop2).OfType<Button>().First(b=>b.Text=="90° döndür");for(int i=0;i<4;i++){turn.PerformClick();sw.Restart();while(!ok.Enabled&&sw.ElapsedMilliseconds<50000){Application.DoEvents();Thread.Sleep(30);}}
+    Check(ok.Enabled,"Döndürülen fotoğraf incelenmedi");Application.DoEvents();
     using(var full=new Bitmap(crop2.Width,crop2.Height)){crop2.DrawToBitmap(full,new Rectangle(0,0,crop2.Width,crop2.Height));
     full.Save(Path.Combine(folder,"kirpma.png"));}ok.PerformClick();Check(crop2.Result!=null&&crop2.Subject=="Biyoloji","Kırpma / ekle akışı");crop2.Result.Dispose();
     }

@@ -58,10 +58,12 @@ namespace YanlisDefteri
                     }
                 }
                 catch { }
-                // The photo is redrawn onto a white 24-bit bitmap so transparent areas become
-                // white and every later step gets one pixel format. This also frees the file,
-                // because the source image is disposed when the using block ends.
-                working = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb);
+                // The photo is redrawn onto a white 32bpp ARGB bitmap, the format of
+                // InkEraser.Copy, so transparent areas become white and every later step gets one
+                // pixel format (libgdiplus also crashes rotating a 24-bit bitmap that a Graphics has
+                // drawn on). This also frees the file, because the source image is disposed when
+                // the using block ends.
+                working = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppArgb);
                 using (Graphics g = Graphics.FromImage(working))
                 {
                     g.Clear(Color.White);
