@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.Linq; using System.Windows.Forms;
+using System; using System.Drawing; using System.Linq; using System.Windows.Forms;
 namespace YanlisDefteri { public class BlockPositionDialog : Form {
  /// <summary>
  /// Dialog edits a copy of the question; Result is set only when the layout is applied, so closing

@@ -1,8 +1,3 @@
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace YanlisDefteri
 {
     public class PageRule
