@@ -83,8 +83,8 @@ public static class SelfTest{
     store2.Save();using(var form=new MainForm(store2.Root,false)){form.Show();Application.DoEvents();
     using(var full=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(full,new Rectangle(0,0,form.Width,form.Height));full.Save(Path.Combine(folder,"uygulama.png"));}form.Close();}
     results.Add("PASS: uygulama açılışı ve görüntü oluşturma");
-    TestsV2.Run(folder,results);
-    TestsV3.Run(folder,results);
+    CleanQuestionTests.Run(folder,results);
+    OnlineTests.Run(folder,results);
     ZoomTests.Run(folder,results);
     SubjectTests.Run(folder,results);
     DeviceTests.Run(folder,results);

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace YanlisDefteri
 {
-    public static class TestsV2
+    public static class CleanQuestionTests
     {
         /// <summary>
         /// Any failed check throws and ends Run, so later checks and screenshots are skipped. The
@@ -45,7 +45,7 @@ namespace YanlisDefteri
                     g.DrawString("A) 30    B) 45    C) 60    D) 75    E) 90", f, Brushes.Black, 40, 570);
                 }
                 Analysis result = Recognition.Read(q);
-                Assert(result.Error == "", "V2 OCR: " + result.Error);
+                Assert(result.Error == "", "OCR: " + result.Error);
                 List<Rectangle> pictures = CleanContent.DetectPictures(q, result);
                 Assert(pictures.Count > 0, "Şekil önerisi bulunamadı");
                 // This fixed region covers the triangle (x 220–870, y 145–390) and its A, B and C
@@ -101,9 +101,9 @@ namespace YanlisDefteri
                 notebook.Settings.Rules.Add(new PageRule { Subject = "Geometri", Page = 2, Mode = 3, Split = 40 });
                 // The image is written before the store is saved, so the reloaded store can find
                 // the question's file.
-                Store store = new Store(Path.Combine(path, "v2-data")); store.Book = notebook; q.Save(store.ImagePath(temiz), ImageFormat.Png); store.Save();
+                Store store = new Store(Path.Combine(path, "clean-data")); store.Book = notebook; q.Save(store.ImagePath(temiz), ImageFormat.Png); store.Save();
                 Store reloaded = new Store(store.Root);
-                Assert(reloaded.Book.Questions[0].Blocks.Count == 3 && reloaded.Book.Settings.Rules[0].Split == 40 && reloaded.Book.Questions[1].TargetZone == 1, "V2 kalıcı kayıt");
+                Assert(reloaded.Book.Questions[0].Blocks.Count == 3 && reloaded.Book.Settings.Rules[0].Split == 40 && reloaded.Book.Questions[1].TargetZone == 1, "Kalıcı kayıt");
                 // Copy must be deep. Editing a copied block's text must not reach the original, as
                 // a cancelled edit would discard the copy.
                 Question cancelled = CleanContent.Copy(temiz); cancelled.Blocks[0].Text = "Değişiklik";
@@ -114,7 +114,7 @@ namespace YanlisDefteri
                 File.WriteAllText(Path.Combine(legacyStore.Root, "defter.xml"), "<Notebook><Subjects><string>Geometri</string></Subjects><Questions><Question><Id>old</Id><Subject>Geometri</Subject><Title>Eski soru</Title><File>old.png</File><Width>100</Width><Height>80</Height><Text>Metin</Text></Question></Questions></Notebook>");
                 Store legacy = new Store(legacyStore.Root);
                 Assert(!legacy.Book.Questions[0].Clean && legacy.Book.Questions[0].FontPoints == 11 && legacy.Book.Questions[0].TargetZone == -1 && legacy.Book.Settings.Gap == 12, "Eski resim sorusu uyumluluğu");
-                log.Add("PASS: V2 metin/şekil ayrımı, şekil önerisi, 4 sayfa şablonu × 3 oran, çakışmasız yerleşim, hedef bölge, kalıcılık, iptal yalıtımı");
+                log.Add("PASS: Metin/şekil ayrımı, şekil önerisi, 4 sayfa şablonu × 3 oran, çakışmasız yerleşim, hedef bölge, kalıcılık, iptal yalıtımı");
 
                 using (CleanEditor editor = new CleanEditor(temiz, q, notebook.Subjects))
                 {
@@ -157,7 +157,7 @@ namespace YanlisDefteri
                 }
                 using (Bitmap pageBitmap = new Bitmap(1191, 1684))
                 using (Graphics g = Graphics.FromImage(pageBitmap)) { g.Clear(Color.White); g.ScaleTransform(1191 / 210f, 1684 / 297f); PageLayout.Draw(g, half[0], 0, half.Count, x => q, 2); pageBitmap.Save(Path.Combine(path, "karma-a4.png")); }
-                log.Add("PASS: V2 yeni soru akışı, metin düzenleyici kaydı, sayfa editörü kaydı ve A4 render");
+                log.Add("PASS: Yeni soru akışı, metin düzenleyici kaydı, sayfa editörü kaydı ve A4 render");
             }
         }
     }

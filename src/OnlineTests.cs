@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace YanlisDefteri {
-public static class TestsV3 {
+public static class OnlineTests {
 static void Check(bool v,string why){if(!v)throw new Exception(why);}
 static object O(params object[] values){return OnlineRecognizer.Obj(values);}
 /// <summary>
@@ -46,7 +46,7 @@ public static void Run(string path,List<string> log){
   using(Bitmap bitmap=new Bitmap(d.Width,d.Height)){d.DrawToBitmap(bitmap,new Rectangle(0,0,bitmap.Width,bitmap.Height));bitmap.Save(Path.Combine(path,"baglanti-ayarlari.png"));}
   d.Close();
  }
- log.Add("PASS: V3 bağlantı ayarları penceresi; hiçbir gerçek API anahtarı veya canlı API isteği kullanılmadı");
+ log.Add("PASS: Bağlantı ayarları penceresi; hiçbir gerçek API anahtarı veya canlı API isteği kullanılmadı");
 }
 static async Task ApiChecks(string path,List<string> log){
  OnlineConfig cfg=new OnlineConfig();cfg.Root=Path.Combine(path,"encrypted-test");cfg.Enabled=true;cfg.SetKey("test-only-not-a-real-credential");cfg.Save();
@@ -123,7 +123,7 @@ static async Task ApiChecks(string path,List<string> log){
  Check(OnlineRecognizer.ErrorMessage(404,"").Contains("model") && OnlineRecognizer.ErrorMessage(500,"").Contains("hizmeti"),"Model / servis hata sınıflaması");
  // Setting an empty key and saving must leave no stored key on reload.
  loaded.SetKey("");loaded.Enabled=false;loaded.Save();Check(!OnlineConfig.Load(loaded.Root).HasKey,"Anahtar silme");
- log.Add("PASS: V3 mock HTTP: görsel istek, şema, metin/şekil dönüşümü, 401/404/429/500, iptal, zaman aşımı, bozuk/yarım yanıtlar, DPAPI kayıt ve silme");
+ log.Add("PASS: Mock HTTP: görsel istek, şema, metin/şekil dönüşümü, 401/404/429/500, iptal, zaman aşımı, bozuk/yarım yanıtlar, DPAPI kayıt ve silme");
  log.Add("NOT RUN: Gerçek OpenAI API bağlantısı ve görsel tanıma kalitesi; hesap/anahtar kurulumu tamamlanmadı.");
 }
 }
