@@ -68,7 +68,7 @@ namespace YanlisDefteri {
      // later auto blocks upward.
      if (b.Kind == "image" && b.Width > 0 && b.Height > 0) { float w = boxWidth * Math.Max(15, Math.Min(100, b.Percent)) / 100f; float h = w * b.Height / b.Width * Sizing.Factor(b.HeightPercent); result.Add(new FlowPart { Block = b, Rect = new RectangleF(x + (boxWidth - w) / 2, boxTop, w, h) }); y = Math.Max(y, boxTop + h + 3); continue; }
      // Text width is converted from mm to pixels for measuring; 10 px is the lower bound.
-     if (b.Kind != "image") { string[] lines = Wrap(g, font2, b.Text ?? "", Math.Max(10, boxWidth * (float)Ppm)); float h = lineHeight * lines.Length; if (lines.Length > 0) { result.Add(new FlowPart { Block = b, Lines = lines, Rect = new RectangleF(x, boxTop, boxWidth, h) }); y = Math.Max(y, boxTop + h + 2.5f); } }
+     if (b.Kind != "image") { string[] lines = Wrap(g, font2, b.Text ?? "", Math.Max(10, boxWidth * Ppm)); float h = lineHeight * lines.Length; if (lines.Length > 0) { result.Add(new FlowPart { Block = b, Lines = lines, Rect = new RectangleF(x, boxTop, boxWidth, h) }); y = Math.Max(y, boxTop + h + 2.5f); } }
     }
    }
    return result;

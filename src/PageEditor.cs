@@ -231,7 +231,7 @@ namespace YanlisDefteri
                             }
                         // Parlak satır aralarından en beyaz %10 zemin kabul edilir;
                         // siyah yazılar çok küçük bir pay tutup histogramı doldurmaz.
-                        int acc = 0, bg = 255;
+                        int acc = 0, bg;
                         // bg becomes the first level at which the running count reaches 90% of the
                         // sampled pixels, so the brightest 10% is treated as paper. When count is
                         // 0 this stops at bg = 0, but the next line replaces it with 255.

@@ -20,10 +20,10 @@ namespace YanlisDefteri
 
         private static IEnumerable<Control> Children(Control parent)
         {
-            foreach (var child in parent.Controls)
+            foreach (Control child in parent.Controls)
             {
-                yield return (Control)child;
-                foreach (var item in Children((Control)child))
+                yield return child;
+                foreach (var item in Children(child))
                 {
                     yield return item;
                 }

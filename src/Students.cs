@@ -14,7 +14,7 @@ namespace YanlisDefteri
             Text = "Soru boyutu • yatay ve dikey";
             // Sizing.Factor turns the stored percent into a scale factor; times 100 it fills the
             // 10–200 spinners, so a factor outside 0.1–2.0 makes the Value setter throw.
-            var factor = (float)Sizing.Factor(q.WidthPercent);
+            var factor = Sizing.Factor(q.WidthPercent);
             ClientSize = new Size(420, 310);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox=false; MinimizeBox=false; StartPosition=FormStartPosition.CenterParent;
@@ -24,7 +24,7 @@ namespace YanlisDefteri
             var w=new NumericUpDown{Minimum=10,Maximum=200,Value=(decimal)(factor*100),Width=220};
             p.Controls.Add(w);
             p.Controls.Add(new Label{Text="Dikey yükseklik (%)",AutoSize=true});
-            var h=new NumericUpDown{Minimum=10,Maximum=200,Value=(decimal)((float)Sizing.Factor(q.HeightPercent)*100),Width=220};
+            var h=new NumericUpDown{Minimum=10,Maximum=200,Value=(decimal)(Sizing.Factor(q.HeightPercent)*100),Width=220};
             p.Controls.Add(h);
             p.Controls.Add(new Label{Width=375,Height=76,Text="100%: sütunun normal boyutu. Yatay ve dikey değerler bağımsızdır; farklı oranlar şekli esnetir. A4 alanına sığmayan sorular ayrıca küçültülür. Sonucu sayfa önizlemesinde görün."});
             var b=new FlowLayoutPanel{Width=380,Height=55};
