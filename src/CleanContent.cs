@@ -57,7 +57,7 @@ namespace YanlisDefteri {
    var result = new List<FlowPart>(); float y = 0; float font = Math.Max(8, Math.Min(22, q.FontPoints)); float lineHeight = font * 25.4f / 72 * 1.4f;
    // The wrap font is sized in pixels at 96 dpi so widths measured on the 1x1 bitmap match mm
    // widths times Ppm.
-   using (var shot = new Bitmap(1, 1)) using (var g = Graphics.FromImage(shot)) using (var font2 = new Font("Segoe UI", font * 96f / 72f, FontStyle.Regular, GraphicsUnit.Pixel)) {
+   using (var shot = new Bitmap(1, 1)) using (var g = Graphics.FromImage(shot)) using (var wrapFont = new Font("Segoe UI", font * 96f / 72f, FontStyle.Regular, GraphicsUnit.Pixel)) {
     foreach (ContentBlock b in q.Blocks ?? new List<ContentBlock>()) {
      float boxWidth = b.Positioned ? width * Math.Max(10, Math.Min(100, b.BoxWidth)) / 100f : width;
      float x = b.Positioned ? width * Math.Max(0, Math.Min(100 - b.BoxWidth, b.Left)) / 100f : 0;
@@ -68,7 +68,7 @@ namespace YanlisDefteri {
      // later auto blocks upward.
      if (b.Kind == "image" && b.Width > 0 && b.Height > 0) { float w = boxWidth * Math.Max(15, Math.Min(100, b.Percent)) / 100f; float h = w * b.Height / b.Width * Sizing.Factor(b.HeightPercent); result.Add(new FlowPart { Block = b, Rect = new RectangleF(x + (boxWidth - w) / 2, boxTop, w, h) }); y = Math.Max(y, boxTop + h + 3); continue; }
      // Text width is converted from mm to pixels for measuring; 10 px is the lower bound.
-     if (b.Kind != "image") { string[] lines = Wrap(g, font2, b.Text ?? "", Math.Max(10, boxWidth * Ppm)); float h = lineHeight * lines.Length; if (lines.Length > 0) { result.Add(new FlowPart { Block = b, Lines = lines, Rect = new RectangleF(x, boxTop, boxWidth, h) }); y = Math.Max(y, boxTop + h + 2.5f); } }
+     if (b.Kind != "image") { string[] lines = Wrap(g, wrapFont, b.Text ?? "", Math.Max(10, boxWidth * Ppm)); float h = lineHeight * lines.Length; if (lines.Length > 0) { result.Add(new FlowPart { Block = b, Lines = lines, Rect = new RectangleF(x, boxTop, boxWidth, h) }); y = Math.Max(y, boxTop + h + 2.5f); } }
     }
    }
    return result;

@@ -196,15 +196,15 @@ namespace YanlisDefteri
     // ============== FOTOĞRAF İYİLEŞTİRME ==============
     public static class PhotoEnhanceCore
     {
-        static int clamp(double v) { return (int)Math.Max(0, Math.Min(255, Math.Round(v))); }
-        static int channel(int c, int k) { return (c >> (16 - 8 * k)) & 255; }
+        static int Clamp(double v) { return (int)Math.Max(0, Math.Min(255, Math.Round(v))); }
+        static int Channel(int c, int k) { return (c >> (16 - 8 * k)) & 255; }
 
         /// <summary>
         /// Returns a new pixel array and leaves src unchanged. Pixels are packed ARGB ints; channel
         /// k reads red for 0, green for 1 and blue for 2. Only neutral pixels, whose channel spread
         /// is at most 60, are changed; coloured pixels keep their values through both steps.
         /// </summary>
-        public static int[] process(int[] src, int w, int h, bool white, bool sharp)
+        public static int[] Process(int[] src, int w, int h, bool white, bool sharp)
         {
             int[] img = (int[])src.Clone();
             const int TILE = 128;
@@ -223,11 +223,11 @@ namespace YanlisDefteri
                             for (int x = tx * TILE; x < Math.Min(w, (tx + 1) * TILE); x += 2)
                             {
                                 int o = src[y * w + x];
-                                int r = channel(o, 0), g2 = channel(o, 1), b = channel(o, 2);
+                                int r = Channel(o, 0), g = Channel(o, 1), b = Channel(o, 2);
                                 // Yalnız nötr (beyaz/gri) piksellerden ölç: lekenin mavimsi
                                 // rengi ortalamayı değil yamasını kaydırırdı.
-                                if (Math.Max(r, Math.Max(g2, b)) - Math.Min(r, Math.Min(g2, b)) > 60) continue;
-                                hist[channel(o, c)]++; count++;
+                                if (Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 60) continue;
+                                hist[Channel(o, c)]++; count++;
                             }
                         // Parlak satır aralarından en beyaz %10 zemin kabul edilir;
                         // siyah yazılar çok küçük bir pay tutup histogramı doldurmaz.
@@ -248,7 +248,7 @@ namespace YanlisDefteri
                     {
                         int idx = y * w + x;
                         int o = src[idx];
-                        int r = channel(o, 0), g = channel(o, 1), b = channel(o, 2);
+                        int r = Channel(o, 0), g = Channel(o, 1), b = Channel(o, 2);
                         if (Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 60) continue;
                         // Tile estimates are taken to sit at tile centres, and each pixel
                         // bilinearly blends the four nearest ones so no tile seams appear.
@@ -268,11 +268,11 @@ namespace YanlisDefteri
                                       + (tiles[(y1 * tw + x0) * 3 + c] * (1 - ax) + tiles[(y1 * tw + x1) * 3 + c] * ax) * ay;
                             // Zemine oranlanan değer 244 ve üstündeyse tam beyaz,
                             // altında kalan yazı doğrusal olarak açılır.
-                            double t = channel(o, c) * 255.0 / bg;
+                            double t = Channel(o, c) * 255.0 / bg;
                             // t rescales the pixel so the local paper maps to 255. Values of 244
                             // or more snap to white. Below that the value is stretched by 255/244,
                             // so t = 122 becomes about 128.
-                            a |= clamp(t >= 244 ? 255 : t * 255.0 / 244) << (16 - 8 * c);
+                            a |= Clamp(t >= 244 ? 255 : t * 255.0 / 244) << (16 - 8 * c);
                         }
                         img[idx] = a;
                     }
@@ -289,20 +289,20 @@ namespace YanlisDefteri
                     {
                         int idx = y * w + x;
                         int p = o[idx];
-                        int r = channel(p, 0), g = channel(p, 1), b = channel(p, 2);
+                        int r = Channel(p, 0), g = Channel(p, 1), b = Channel(p, 2);
                         if (Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 60) continue;
                         int a = p & unchecked((int)0xFF000000);
                         for (int c = 0; c < 3; c++)
                         {
                             // This is a weighted blur: the four direct neighbours plus the centre
                             // weighted 4, divided by 8.
-                            double blur = (channel(o[idx - w], c) + channel(o[idx + w], c)
-                                         + channel(o[idx - 1], c) + channel(o[idx + 1], c) + 4 * channel(p, c)) / 8.0;
-                            double detail = channel(p, c) - blur;
+                            double blur = (Channel(o[idx - w], c) + Channel(o[idx + w], c)
+                                         + Channel(o[idx - 1], c) + Channel(o[idx + 1], c) + 4 * Channel(p, c)) / 8.0;
+                            double detail = Channel(p, c) - blur;
                             // Differences of 2 or less are left alone so flat paper noise is not
                             // amplified. Larger ones are boosted by 0.7 and capped at ±18 to avoid
                             // halos. For example, detail = 40 adds 18 rather than 28.
-                            a |= clamp(channel(p, c) + (Math.Abs(detail) > 2 ? Math.Max(-18, Math.Min(18, detail * .7)) : 0)) << (16 - 8 * c);
+                            a |= Clamp(Channel(p, c) + (Math.Abs(detail) > 2 ? Math.Max(-18, Math.Min(18, detail * .7)) : 0)) << (16 - 8 * c);
                         }
                         img[idx] = a;
                     }
@@ -358,16 +358,16 @@ namespace YanlisDefteri
         {
             // The input is normalised to a 32bpp copy, so LockBits and the int-per-pixel reads
             // below see the same layout for any source format.
-            using (Bitmap image_ = InkEraser.Copy(image))
+            using (Bitmap copy = InkEraser.Copy(image))
             {
-                int w = image_.Width, h = image_.Height;
+                int w = copy.Width, h = copy.Height;
                 int[] src = new int[w * h];
-                BitmapData data = image_.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                BitmapData data = copy.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 // Rows are copied separately because Stride can include padding beyond w * 4
                 // bytes.
                 try { for (int y = 0; y < h; y++) Marshal.Copy(data.Scan0 + y * data.Stride, src, y * w, w); }
-                finally { image_.UnlockBits(data); }
-                src = process(src, w, h, white, sharp);
+                finally { copy.UnlockBits(data); }
+                src = Process(src, w, h, white, sharp);
                 Bitmap outImg = new Bitmap(w, h, PixelFormat.Format32bppArgb);
                 data = outImg.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                 try { for (int y = 0; y < h; y++) Marshal.Copy(src, y * w, data.Scan0 + y * data.Stride, w); }

@@ -78,13 +78,13 @@ namespace YanlisDefteri
             if (busy) return;
             busy = true;
             white.Enabled = sharp.Enabled = apply.Enabled = protect.Enabled = clear.Enabled = view.Enabled = false;
-            bool a = white.Checked, b = sharp.Checked;
+            bool whiten = white.Checked, sharpen = sharp.Checked;
             try
             {
                 // Toggle states and a snapshot of the regions are read on the UI thread before
                 // Task.Run, so the background work never reads controls or a list that clicks can
                 // change.
-                Bitmap image = await Task.Run(() => PhotoEnhanceCore.ApplyProtected(original, a, b, regions.ToArray()));
+                Bitmap image = await Task.Run(() => PhotoEnhanceCore.ApplyProtected(original, whiten, sharpen, regions.ToArray()));
                 // The new preview is shown before the old one is disposed, so the view never
                 // paints a disposed bitmap.
                 Bitmap old = preview;

@@ -45,10 +45,10 @@ namespace YanlisDefteri
             print = UI.Button("Yazıcı seç ve yazdır", (s, e) => Print(false)); print.BackColor = UI.Teal; print.ForeColor = Color.White;
             pdf = UI.Button("PDF olarak kaydet", (s, e) => Print(true)); actions.Controls.AddRange(new Control[] { print, pdf, UI.Button("Kapat", (s, e) => Close()) });
             var pview = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18) };
-            var preferences = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54 };
+            var navigator = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54 };
             summary = new Label { Width = 290, Height = 44, TextAlign = ContentAlignment.MiddleCenter };
-            preferences.Controls.AddRange(new Control[] { UI.Button("‹", (s, e) => Navigate(-1)), summary, UI.Button("›", (s, e) => Navigate(1)) });
-            preview = new PrintSheetView { Pages = pages, Images = images }; pview.Controls.Add(new ZoomHost(preview)); pview.Controls.Add(preferences);
+            navigator.Controls.AddRange(new Control[] { UI.Button("‹", (s, e) => Navigate(-1)), summary, UI.Button("›", (s, e) => Navigate(1)) });
+            preview = new PrintSheetView { Pages = pages, Images = images }; pview.Controls.Add(new ZoomHost(preview)); pview.Controls.Add(navigator);
             Controls.Add(pview); Controls.Add(side); Controls.Add(actions);
             // Copies, duplex and colour are left out here because they change only the printed
             // output, not the preview. The closing call fills the first plan.

@@ -61,26 +61,26 @@ public static class SelfTest{
     // CropDialog offers PhotoEnhanceDialog modally when shown; the timer answers it as a user
     // would, with "Orijinalle devam et", so the run goes on unattended.
     using(var answer=new System.Windows.Forms.Timer{Interval=200})
-    using(var crop2=new CropDialog(Path.Combine(folder,"ornek-soru.png"),subjects.ToList(),"Diğer")){
+    using(var cropDialog=new CropDialog(Path.Combine(folder,"ornek-soru.png"),subjects.ToList(),"Diğer")){
     answer.Tick+=(s,e)=>{foreach(var enhance in Application.OpenForms.OfType<PhotoEnhanceDialog>().ToList())Descendants(enhance).OfType<Button>().First(b=>b.Text=="Orijinalle devam et").PerformClick();};answer.Start();
-    crop2.Show();Application.DoEvents();var sw=Stopwatch.StartNew();
-    var ok=Descendants(crop2).OfType<Button>().First(b=>b.Text=="Metni ve şekilleri düzenle");
+    cropDialog.Show();Application.DoEvents();var sw=Stopwatch.StartNew();
+    var ok=Descendants(cropDialog).OfType<Button>().First(b=>b.Text=="Metni ve şekilleri düzenle");
     // Recognition enables the button asynchronously; this waits up to 50 seconds, pumping messages
     // so it can finish.
     while(!ok.Enabled&&sw.ElapsedMilliseconds<50000){Application.DoEvents();Thread.Sleep(30);}
     Check(ok.Enabled,"Kırpma penceresi hazır değil");
     // Four turns of "90° döndür" bring the photo back upright; each turn reads it again.
-    var turn=Descendants(crop2).OfType<Button>().First(b=>b.Text=="90° döndür");for(int i=0;i<4;i++){turn.PerformClick();sw.Restart();while(!ok.Enabled&&sw.ElapsedMilliseconds<50000){Application.DoEvents();Thread.Sleep(30);}}
+    var turn=Descendants(cropDialog).OfType<Button>().First(b=>b.Text=="90° döndür");for(int i=0;i<4;i++){turn.PerformClick();sw.Restart();while(!ok.Enabled&&sw.ElapsedMilliseconds<50000){Application.DoEvents();Thread.Sleep(30);}}
     Check(ok.Enabled,"Döndürülen fotoğraf incelenmedi");Application.DoEvents();
-    using(var full=new Bitmap(crop2.Width,crop2.Height)){crop2.DrawToBitmap(full,new Rectangle(0,0,crop2.Width,crop2.Height));
-    full.Save(Path.Combine(folder,"kirpma.png"));}ok.PerformClick();Check(crop2.Result!=null&&crop2.Subject=="Biyoloji","Kırpma / ekle akışı");crop2.Result.Dispose();
+    using(var full=new Bitmap(cropDialog.Width,cropDialog.Height)){cropDialog.DrawToBitmap(full,new Rectangle(0,0,cropDialog.Width,cropDialog.Height));
+    full.Save(Path.Combine(folder,"kirpma.png"));}ok.PerformClick();Check(cropDialog.Result!=null&&cropDialog.Subject=="Biyoloji","Kırpma / ekle akışı");cropDialog.Result.Dispose();
     }
     results.Add("PASS: kırpma penceresi, yerel inceleme ve düzenleyiciye geçiş");
-    var store2=new Store(Path.Combine(folder,"ui-test-data"));store2.Book.Questions.Clear();
+    var uiStore=new Store(Path.Combine(folder,"ui-test-data"));uiStore.Book.Questions.Clear();
     using(var img=new Bitmap(Path.Combine(folder,"ornek-soru.png"))){
     using(var clean=img.Clone(Recognition.InkBounds(img),System.Drawing.Imaging.PixelFormat.Format24bppRgb)){
-    for(int i=0;i<7;i++){var q=new Question{Id="demo"+i,Subject="Biyoloji",Title="Mitoz bölünme · "+(i+1),File="demo"+i+".png",Width=clean.Width,Height=clean.Height};clean.Save(store2.ImagePath(q),ImageFormat.Png);store2.Book.Questions.Add(q);}}}
-    store2.Save();using(var form=new MainForm(store2.Root,false)){form.Show();Application.DoEvents();
+    for(int i=0;i<7;i++){var q=new Question{Id="demo"+i,Subject="Biyoloji",Title="Mitoz bölünme · "+(i+1),File="demo"+i+".png",Width=clean.Width,Height=clean.Height};clean.Save(uiStore.ImagePath(q),ImageFormat.Png);uiStore.Book.Questions.Add(q);}}}
+    uiStore.Save();using(var form=new MainForm(uiStore.Root,false)){form.Show();Application.DoEvents();
     using(var full=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(full,new Rectangle(0,0,form.Width,form.Height));full.Save(Path.Combine(folder,"uygulama.png"));}form.Close();}
     results.Add("PASS: uygulama açılışı ve görüntü oluşturma");
     CleanQuestionTests.Run(folder,results);

@@ -242,9 +242,9 @@ namespace YanlisDefteri
             var p=new StudentProfiles(root); Check(p.Catalog.Students.Count==1&&p.Active.Id=="legacy"&&p.DataPath("legacy")==Path.GetFullPath(root),"Existing notebook assigned to first student");
             Check(legacyXml.SequenceEqual(File.ReadAllBytes(Path.Combine(root,"defter.xml"))),"Migration does not rewrite legacy notebook");
             p.Edit("legacy","Ali Yılmaz","Atatürk Ortaokulu"); var ayse=p.Add("Ayşe Demir","Cumhuriyet Ortaokulu");
-            var aysehNotebook=new Store(p.DataPath(ayse.Id)); Check(aysehNotebook.Book.Questions.Count==0,"New student starts empty");
-            aysehNotebook.Book.Questions.Add(Sample("Ayşe'nin sorusu","Geometri")); aysehNotebook.Book.Subjects.Add("Özel ders");aysehNotebook.Book.Settings.Mode=1;aysehNotebook.Save();
-            using(var img=new Bitmap(80,60)) { using(var g=Graphics.FromImage(img))g.Clear(Color.Blue); img.Save(aysehNotebook.ImagePath(aysehNotebook.Book.Questions[0]),System.Drawing.Imaging.ImageFormat.Png); }
+            var ayseNotebook=new Store(p.DataPath(ayse.Id)); Check(ayseNotebook.Book.Questions.Count==0,"New student starts empty");
+            ayseNotebook.Book.Questions.Add(Sample("Ayşe'nin sorusu","Geometri")); ayseNotebook.Book.Subjects.Add("Özel ders");ayseNotebook.Book.Settings.Mode=1;ayseNotebook.Save();
+            using(var img=new Bitmap(80,60)) { using(var g=Graphics.FromImage(img))g.Clear(Color.Blue); img.Save(ayseNotebook.ImagePath(ayseNotebook.Book.Questions[0]),System.Drawing.Imaging.ImageFormat.Png); }
             for(int i=3;i<=5;i++) p.Add("Öğrenci "+i,"Okul "+i);
             bool rejected=false; try{p.Add("Altıncı","Yeni okul");}catch(InvalidOperationException){rejected=true;}
             // A fresh StudentProfiles re-reads the file, proving the rejected sixth add was never
