@@ -258,7 +258,7 @@ namespace YanlisDefteri
     }
     public static class UI
     {
-        public static Color Navy = Color.FromArgb(32, 36, 65), Teal = Color.FromArgb(94, 79, 211), Bg = Color.FromArgb(245, 246, 251);
+        public static Color Navy = Color.FromArgb(32, 36, 65), Accent = Color.FromArgb(94, 79, 211), Bg = Color.FromArgb(245, 246, 251);
         public static Button Button(string text, EventHandler action)
         {
             var b = new ModernButton { Text = text, AutoSize = true, Height = 36, Padding = new Padding(12, 7, 12, 7), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Navy, Margin = new Padding(4) };
@@ -390,7 +390,7 @@ namespace YanlisDefteri
             e.Graphics.DrawImage(Picture, display);
             var rect = new RectangleF(display.X + Selection.X * scale, display.Y + Selection.Y * scale, Selection.Width * scale, Selection.Height * scale);
             using (Region outside = new Region(display)) using (SolidBrush shade = new SolidBrush(Color.FromArgb(130, 20, 35, 45))) { outside.Exclude(rect); e.Graphics.FillRegion(shade, outside); }
-            using (Pen pen = new Pen(UI.Teal, 2f)) e.Graphics.DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
+            using (Pen pen = new Pen(UI.Accent, 2f)) e.Graphics.DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
         }
         Point ImagePoint(Point p)
         {

@@ -99,7 +99,7 @@ namespace YanlisDefteri
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66,
                 Padding = new Padding(10, 5, 0, 0), WrapContents = false };
             save = UI.Button("Temiz soruyu kaydet", (s, e) => Accept());
-            save.BackColor = UI.Teal; save.ForeColor = Color.White;
+            save.BackColor = UI.Accent; save.ForeColor = Color.White;
             stop = UI.Button("İşlemi durdur", (s, e) => { if (running != null) running.Cancel(); });
             stop.Enabled = false;
             status = new Label { Width = 670, Height = 54, Padding = new Padding(10, 3, 0, 0),
@@ -170,7 +170,7 @@ namespace YanlisDefteri
             right.RowStyles.Add(new RowStyle(SizeType.Absolute, 110));
             right.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             right.Controls.Add(new Label { Text = "TEMİZ SORU · blok seçin, metni düzeltin",
-                AutoSize = true, ForeColor = UI.Teal }, 0, 0);
+                AutoSize = true, ForeColor = UI.Accent }, 0, 0);
             blocks = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false,
                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 24 };
             blocks.SelectedIndexChanged += (s, e) => SelectBlock();

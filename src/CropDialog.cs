@@ -71,7 +71,7 @@ namespace YanlisDefteri
             subjects.Visible = groups.Count != 1 || groups[0] != "Atanmamış sorular";
             subjects.SelectedItem = groups.Contains(fallback) ? fallback : groups.Contains("Diğer") ? "Diğer" : groups.FirstOrDefault();
             add = UI.Button("Metni ve şekilleri düzenle", delegate { Accept(); });
-            add.BackColor = UI.Teal; add.ForeColor = Color.White;
+            add.BackColor = UI.Accent; add.ForeColor = Color.White;
             tools.Controls.AddRange(new Control[] { UI.Button("Kalem izlerini sil", delegate { EraseInk(); }), UI.Button("90° döndür", delegate { Rotate(); }), UI.Button("Tüm resim", delegate {
                 view.Selection = new Rectangle(0, 0, working.Width, working.Height);
                 view.Invalidate();

@@ -47,7 +47,7 @@ namespace YanlisDefteri {
             top.Controls.Add(new Label { Text = "SORU KÜTÜPHANEN   /   Düzenle. Tekrar et. Öğren.", ForeColor = Color.FromArgb(213,210,251), BackColor = Color.Transparent, Font = new Font("Segoe UI", 9), AutoSize = true, Location = new Point(31, 69) });
             top.Controls.Add(StudentHeader());
             var header=new FlowLayoutPanel { Dock = DockStyle.Top, Height = 70, Padding = new Padding(20, 11, 8, 4), BackColor = Color.White, WrapContents = false };
-            var add = UI.Button("+ Fotoğraf yükle", (s,e)=>Import()); add.BackColor = UI.Teal; add.ForeColor = Color.White;
+            var add = UI.Button("+ Fotoğraf yükle", (s,e)=>Import()); add.BackColor = UI.Accent; add.ForeColor = Color.White;
             var menu=new ContextMenuStrip { Font=new Font("Segoe UI",10), ShowImageMargin=false, BackColor=Color.White, ForeColor=UI.Navy }; menu.Items.Add("Telefon bağlantısı", null, (s,e)=>PhoneLink()); menu.Items.Add("Bluetooth ile al", null, (s,e)=>BluetoothReceive()); menu.Items.Add("Gelen sorular", null, (s,e)=>ImportIncoming()); menu.Items.Add(new ToolStripSeparator()); menu.Items.Add("Bağlantı ayarları", null, (s,e)=>ConnectionSettings()); menu.Items.Add("Yedek al", null, (s,e)=>Backup()); menu.Items.Add("Kullanım", null, (s,e)=>Help());
             var more=UI.Button("Aktarım ve ayarlar  ▾",null); more.Click+=(s,e)=>menu.Show(more,new Point(0,more.Height)); FormClosed+=(s,e)=>menu.Dispose();
             header.Controls.AddRange(new Control[]{add,UI.Button("Soruları taşı",(s,e)=>MoveQuestions(null)),UI.Button("Kalem izlerini sil",(s,e)=>EraseSelectedInk()),UI.Button("Sayfa düzenini düzenle",(s,e)=>EditPages()),UI.Button("Yazdır / PDF kaydet",(s,e)=>Print()),more});
@@ -60,8 +60,8 @@ namespace YanlisDefteri {
             questionList = new ModernListBox { Questions=true, Dock = DockStyle.Fill, BorderStyle=BorderStyle.None, IntegralHeight = false, DisplayMember="Title", ItemHeight=60}; questionList.DoubleClick += (s,e)=>EditQuestion(); questionList.SelectedIndexChanged += (s,e)=>ShowSelectedPage();
             var questionButtons=new FlowLayoutPanel{Dock=DockStyle.Fill}; questionButtons.Controls.AddRange(new Control[]{UI.Button("Düzenle",(s,e)=>EditQuestion()),UI.Button("Sil",(s,e)=>DeleteQuestion())});
             var subjectButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true}; var newSubject=UI.Button("+ Yeni ders grubu",(s,e)=>NewSubject()); editSubject=UI.Button("Dersi düzenle",(s,e)=>RenameSubject()); deleteSubject=UI.Button("Dersi sil",(s,e)=>DeleteSubject()); subjectButtons.Controls.AddRange(new Control[]{newSubject,editSubject,deleteSubject}); subjectButtons.SetFlowBreak(newSubject,true);
-            layout.Controls.Add(new Label{Text="DERSLER",ForeColor=UI.Teal,AutoSize=true},0,0); layout.Controls.Add(subjectList,0,1); layout.Controls.Add(subjectButtons,0,2);
-            var searchPanel=new Panel{Dock=DockStyle.Fill}; searchPanel.Controls.Add(new Label{Text="ARA",Dock=DockStyle.Left,Width=40,ForeColor=UI.Teal});
+            layout.Controls.Add(new Label{Text="DERSLER",ForeColor=UI.Accent,AutoSize=true},0,0); layout.Controls.Add(subjectList,0,1); layout.Controls.Add(subjectButtons,0,2);
+            var searchPanel=new Panel{Dock=DockStyle.Fill}; searchPanel.Controls.Add(new Label{Text="ARA",Dock=DockStyle.Left,Width=40,ForeColor=UI.Accent});
             librarySearch=new TextBox{Dock=DockStyle.Fill}; librarySearch.TextChanged+=(s,e)=>{if(!refreshing)RefreshQuestions();}; searchPanel.Controls.Add(librarySearch); librarySearch.BringToFront();
             layout.Controls.Add(searchPanel,0,3); layout.Controls.Add(questionList,0,4); layout.Controls.Add(questionButtons,0,5); counts=new Label{Dock=DockStyle.Fill,ForeColor=ModernUI.Muted,Font=new Font("Segoe UI",8.5f)};layout.Controls.Add(counts,0,6); left.Controls.Add(layout);
             var right=new Panel{Dock=DockStyle.Fill,Padding=new Padding(26,20,26,10)};

@@ -47,7 +47,7 @@ namespace YanlisDefteri
             enabled=new CheckBox{Text="Yeni soruları internetle incele (fotoğraf gönderimi ve ücretli API)",Checked=config.Enabled,AutoSize=true};
             p.Controls.Add(enabled,0,6);
             FlowLayoutPanel r=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};
-            Button save=UI.Button("Kaydet",(s,e)=>Save()); save.BackColor=UI.Teal; save.ForeColor=Color.White;
+            Button save=UI.Button("Kaydet",(s,e)=>Save()); save.BackColor=UI.Accent; save.ForeColor=Color.White;
             r.Controls.AddRange(new Control[]{save,UI.Button("Anahtarı kaldır",(s,e)=>Forget()),UI.Button("Vazgeç",(s,e)=>Close())});
             p.Controls.Add(r,0,7);
             p.Controls.Add(new Label{Dock=DockStyle.Fill,ForeColor=Color.DimGray,Text="Anahtar Windows kullanıcı hesabınıza bağlı olarak şifrelenir; defter yedeğine ve programa eklenmez. Kaydet işlemi hesap/model erişimini sınamaz."},0,8);

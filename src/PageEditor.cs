@@ -76,14 +76,14 @@ namespace YanlisDefteri
                 UI.Button("Otomatik yerleştir", delegate { Unpin(); }),
                 new Label { Width = 290, Height = 64, Text = "Seçilen soru sığmazsa sonraki sayfaya taşınır. Tek başına bölgeye sığmayan soru küçültülür.", ForeColor = Color.DimGray }
             });
-            panel.Controls.Add(new Label { Text = "BU SAYFANIN DÜZENİ", ForeColor = UI.Teal, AutoSize = true }, 0, 0);
+            panel.Controls.Add(new Label { Text = "BU SAYFANIN DÜZENİ", ForeColor = UI.Accent, AutoSize = true }, 0, 0);
             panel.Controls.Add(mode, 0, 1); panel.Controls.Add(splitRow, 0, 2); panel.Controls.Add(ruleRow, 0, 3);
             panel.Controls.Add(new Label { Text = "SORULAR · sıra ve konum", AutoSize = true }, 0, 4);
             panel.Controls.Add(questions, 0, 5); panel.Controls.Add(order, 0, 6); panel.Controls.Add(target, 0, 7); panel.Controls.Add(placeRow, 0, 8);
             left.Controls.Add(panel);
             var footer = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(10, 4, 0, 0), WrapContents = false };
             var save = UI.Button("Düzeni kaydet", delegate { Result = draft; DialogResult = DialogResult.OK; Close(); });
-            save.BackColor = UI.Teal; save.ForeColor = Color.White;
+            save.BackColor = UI.Accent; save.ForeColor = Color.White;
             status = new Label { Width = 620, Height = 54, Padding = new Padding(10, 0, 0, 0), ForeColor = Color.DimGray };
             footer.Controls.AddRange(new Control[] { save, UI.Button("Vazgeç", delegate { Close(); }), status });
             var right = new Panel { Dock = DockStyle.Fill };

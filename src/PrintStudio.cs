@@ -29,7 +29,7 @@ namespace YanlisDefteri
             MinimumSize = new Size(940, 700); StartPosition = FormStartPosition.CenterParent; Font = new Font("Segoe UI", 10); BackColor = UI.Bg;
             var side = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 310, Padding = new Padding(20), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.White };
             side.Controls.Add(new Label { Text = "Baskıya hazırla", Font = new Font("Segoe UI", 20, FontStyle.Bold), Height = 45, Width = 265, ForeColor = UI.Navy });
-            side.Controls.Add(new Label { Text = "A4 • 210 × 297 mm", Width = 260, Height = 30, ForeColor = UI.Teal });
+            side.Controls.Add(new Label { Text = "A4 • 210 × 297 mm", Width = 260, Height = 30, ForeColor = UI.Accent });
             side.Controls.Add(new Label { Text = "Sayfalar · boş bırak: tümü", AutoSize = true });
             range = new TextBox { Width = 260 }; side.Controls.Add(range);
             // The current page is zero-based, so one is added to match the one-based range text.
@@ -42,7 +42,7 @@ namespace YanlisDefteri
             side.Controls.Add(new Label { Width = 264, Height = 72, Text = "Aralık örneği: 1,3-5. Önizleme bu seçime göre yenilenir. Yazıcının basamadığı kenarlar baskıda ayrıca hesaba katılır.", ForeColor = ModernUI.Muted });
             error = new Label { Width = 260, Height = 56, ForeColor = Color.Firebrick }; side.Controls.Add(error);
             var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 68, Padding = new Padding(14, 8, 8, 8), BackColor = Color.White };
-            print = UI.Button("Yazıcı seç ve yazdır", (s, e) => Print(false)); print.BackColor = UI.Teal; print.ForeColor = Color.White;
+            print = UI.Button("Yazıcı seç ve yazdır", (s, e) => Print(false)); print.BackColor = UI.Accent; print.ForeColor = Color.White;
             pdf = UI.Button("PDF olarak kaydet", (s, e) => Print(true)); actions.Controls.AddRange(new Control[] { print, pdf, UI.Button("Kapat", (s, e) => Close()) });
             var pview = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18) };
             var navigator = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54 };

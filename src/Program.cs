@@ -132,8 +132,8 @@ public class BlockPositionBoard:ZoomSurface
  {
   e.Graphics.Clear(Color.FromArgb(239,243,245));var b=SceneBounds;float s=b.Width/88;var state=e.Graphics.Save();e.Graphics.TranslateTransform(b.X,b.Y);e.Graphics.ScaleTransform(s,s);
   e.Graphics.FillRectangle(Brushes.White,0,0,88,height);CleanRender.Draw(e.Graphics,Question,Source,88);
-  // Outlines every flowed block, and highlights the selected one thicker in teal.
-  foreach(var p in CleanRender.Flow(Question,88)){int index=Question.Blocks.IndexOf(p.Block);using(var pen=new Pen(index==Selected?UI.Teal:Color.LightGray,index==Selected?.7f:.25f)){e.Graphics.DrawRectangle(pen,p.Rect.X,p.Rect.Y,p.Rect.Width,p.Rect.Height);}}
+  // Outlines every flowed block, and highlights the selected one thicker in the accent colour.
+  foreach(var p in CleanRender.Flow(Question,88)){int index=Question.Blocks.IndexOf(p.Block);using(var pen=new Pen(index==Selected?UI.Accent:Color.LightGray,index==Selected?.7f:.25f)){e.Graphics.DrawRectangle(pen,p.Rect.X,p.Rect.Y,p.Rect.Width,p.Rect.Height);}}
   e.Graphics.Restore(state);
  }
  protected override void OnMouseDown(MouseEventArgs e)
